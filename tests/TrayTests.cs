@@ -63,26 +63,33 @@ sealed class Tray : IDisposable {
 
     public void Restart() { process.Kill(); process.WaitForExit(); Start(); }
 
-    static string Xdotool(string args) {
-        using (var run = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })) {
+    public bool Exited { get { return process.HasExited; } }
+
+    public static string Output(string file, string args) {
+        using (var run = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true })) {
             string output = run.StandardOutput.ReadToEnd();
             run.WaitForExit();
             return output.Trim();
         }
     }
 
-    // Right-clicks the docked icon and clicks a menu item at its place below the menu's top.
+    static string Xdotool(string args) { return Output("xdotool", args); }
+
+    static readonly string[] MenuItems = { "Open Console", "Open Agent Browser", "Show Console on Startup", "Reconnect", "Open Dashboard", "Copy Device ID", "Check for Updates", "About", "Stop", "Exit Tray" };
+
+    // Right-clicks the docked icon and clicks a menu item at its place below the menu's top: rows
+    // of 22 pixels after the status line, and a separator before About.
     public void Click(string item) {
-        int offset = item == "Show Console on Startup" ? 85 : item == "Reconnect" ? 107 : item == "Stop" ? 224 : 0;
+        int row = Array.IndexOf(MenuItems, item);
         Xdotool("mousemove 12 12 click 3");
         Thread.Sleep(1500);
-        Xdotool("mousemove 112 " + (12 + offset) + " click 1");
+        Xdotool("mousemove 112 " + (53 + 22 * row + (row >= 7 ? 7 : 0)) + " click 1");
     }
 
-    // Answers the message box whose title is the product name with a key.
-    public void Answer(string key) {
-        Assert.True(Eventually(() => Xdotool("search --onlyvisible --name ^DradeZa$").Length > 0, 10));
-        Xdotool("windowfocus " + Xdotool("search --onlyvisible --name ^DradeZa$").Split('\n')[0]);
+    // Answers the message box with the given title with a key.
+    public void Answer(string key, string title = "DradeZa") {
+        Assert.True(Eventually(() => Xdotool("search --onlyvisible --name \"^" + title + "$\"").Length > 0, 10));
+        Xdotool("windowfocus " + Xdotool("search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0]);
         Xdotool("key " + key);
     }
 
@@ -180,6 +187,39 @@ public class TrayTests : IClassFixture<TrayHostFixture> {
             Assert.Equal("", Tray.Read(tray.Log));
             tray.Restart();
             Assert.True(Tray.Eventually(() => Tray.Read(tray.Log) == "Open-DradeZaConsole.ps1\n", 30));
+        }
+    }
+
+    [Fact]
+    public void AgentBrowserLauncherRunsAndExitTrayEnds() {
+        using (var tray = new Tray("running")) {
+            tray.Start();
+            tray.Click("Open Agent Browser");
+            Assert.True(Tray.Eventually(() => Tray.Read(tray.Log) == "Open-DradeZaAgentBrowser.ps1\n", 30));
+            tray.Click("Exit Tray");
+            Assert.True(Tray.Eventually(() => tray.Exited, 10));
+        }
+    }
+
+    [Fact]
+    public void MissingConsoleScriptGivesAMessage() {
+        using (var tray = new Tray("running")) {
+            File.Delete(Path.Combine(tray.Dir, "install", "Open-DradeZaConsole.ps1"));
+            tray.Start();
+            tray.Click("Open Console");
+            tray.Answer("Return");
+        }
+    }
+
+    [Fact]
+    public void CopyDeviceIdAndBrandedAbout() {
+        using (var tray = new Tray("running")) {
+            File.WriteAllText(Path.Combine(tray.Dir, "install", "DradeZa.brand.json"), "{\"product_name\":\"Acme Edge\"}");
+            tray.Start();
+            tray.Click("Copy Device ID");
+            Assert.True(Tray.Eventually(() => Tray.Output("xclip", "-o -selection clipboard") == "dev-1", 5));
+            tray.Click("About");
+            tray.Answer("Return", "About Acme Edge");
         }
     }
 }
