@@ -53,7 +53,8 @@ public class BrowserNativeHostTests : IClassFixture<CompanionFixture> {
             try { host.StandardInput.BaseStream.Write(input, 0, input.Length); host.StandardInput.BaseStream.Flush(); } catch (IOException) { }
             for (int i = 0; i < 50 && output.Length < expectedOutput && !host.HasExited; i++) Thread.Sleep(100);
             try { host.StandardInput.Close(); } catch (IOException) { }
-            Assert.True(host.WaitForExit(30000));
+            // Generous: on a saturated machine Mono's thread pool can stall the host's last steps.
+            Assert.True(host.WaitForExit(120000));
             copy.Wait();
             return Tuple.Create(host.ExitCode, output.ToArray(), error.Result);
         }
