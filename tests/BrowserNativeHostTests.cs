@@ -36,9 +36,9 @@ public class BrowserNativeHostTests : IClassFixture<CompanionFixture> {
         return BitConverter.GetBytes(body.Length).Concat(body).ToArray();
     }
 
-    // Runs the built host; standard input stays open (up to 5 s) until the expected output has
-    // arrived or the host has ended by itself.
-    static Tuple<int, byte[], string> Run(string origin, byte[] input, int expectedOutput, string port, string legacyPort = null) {
+    // Runs the built host; standard input stays open (up to 60 s) until the expected output has
+    // arrived or the host has ended by itself, which the last item tells.
+    static Tuple<int, byte[], string, bool> Run(string origin, byte[] input, int expectedOutput, string port, string legacyPort = null) {
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(TestPaths.Bin, "DradeZaBrowserNativeHost.exe") + "\" " + origin) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
         };
@@ -51,12 +51,13 @@ public class BrowserNativeHostTests : IClassFixture<CompanionFixture> {
             Task<string> error = host.StandardError.ReadToEndAsync();
             Task copy = host.StandardOutput.BaseStream.CopyToAsync(output);
             try { host.StandardInput.BaseStream.Write(input, 0, input.Length); host.StandardInput.BaseStream.Flush(); } catch (IOException) { }
-            for (int i = 0; i < 50 && output.Length < expectedOutput && !host.HasExited; i++) Thread.Sleep(100);
+            for (int i = 0; i < 600 && output.Length < expectedOutput && !host.HasExited; i++) Thread.Sleep(100);
+            bool endedWithInputOpen = host.HasExited;
             try { host.StandardInput.Close(); } catch (IOException) { }
             // Generous: on a saturated machine Mono's thread pool can stall the host's last steps.
             Assert.True(host.WaitForExit(120000));
             copy.Wait();
-            return Tuple.Create(host.ExitCode, output.ToArray(), error.Result);
+            return Tuple.Create(host.ExitCode, output.ToArray(), error.Result, endedWithInputOpen);
         }
     }
 
@@ -96,6 +97,8 @@ public class BrowserNativeHostTests : IClassFixture<CompanionFixture> {
     [Fact]
     public void MessageOverOneMebibyteComingBackIsRefused() {
         var result = Run(Origin, Frame("\"" + new string('x', 1048576) + "\""), int.MaxValue, "49731");
+        // The browser keeps its port open: the host must not wait on it once the relay has ended.
+        Assert.True(result.Item4);
         Assert.Equal(1, result.Item1);
         Assert.Empty(result.Item2);
         Assert.Equal("DradeZa Browser Native Host: Native Messaging output exceeds Chrome's 1 MiB limit.", result.Item3.Trim());

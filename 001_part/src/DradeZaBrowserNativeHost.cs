@@ -123,7 +123,15 @@ internal static class DradeZaBrowserNativeHost {
   private static async Task<bool> ReadExact(Stream stream, byte[] buffer, int count, CancellationToken token) {
     int offset = 0;
     while (offset < count) {
-      int read = await stream.ReadAsync(buffer, offset, count - offset, token).ConfigureAwait(false);
+      // The console stream does not watch the token once a read has started, so the read is
+      // abandoned on cancellation rather than keeping the relay open until the browser writes.
+      Task<int> reading = stream.ReadAsync(buffer, offset, count - offset, token);
+      var cancelled = new TaskCompletionSource<bool>();
+      using (token.Register(() => cancelled.TrySetResult(true))) {
+        await Task.WhenAny(reading, cancelled.Task).ConfigureAwait(false);
+      }
+      token.ThrowIfCancellationRequested();
+      int read = await reading.ConfigureAwait(false);
       if (read == 0) {
         // EOF before any byte of a frame is a clean end of input; EOF partway through a frame is a
         // truncated message and an error.
