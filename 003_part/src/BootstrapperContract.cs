@@ -73,7 +73,8 @@ public static class BootstrapperContract {
             var e = eventName as string; phase = name as string; state = eventState as string;
             // Unlike TryReadActivityEvent, this reader does not check for a backslash or for
             // duplicate keys.
-            return e == "phase" && AllowedPhases.Contains(phase ?? "") && (state == "started" || state == "passed" || state == "failed");
+            if (e == "phase" && AllowedPhases.Contains(phase ?? "") && (state == "started" || state == "passed" || state == "failed")) return true;
+            phase = null; state = null; return false;
         } catch { phase = null; state = null; return false; }
     }
     public static bool TryReadActivityEvent(string line, out string phase, out string state, out int timeoutSeconds) {
