@@ -597,9 +597,8 @@ internal static class ObteDor {
         while (automaticRecoveryAttempts.Count > 0 && now - automaticRecoveryAttempts.Peek() > RecoveryWindow)
             automaticRecoveryAttempts.Dequeue();
         // Three attempts inside the window exhausts automatic recovery until a manual Reconnect
-        // clears the queue. The "/3" in the status text must match this limit and
-        // RecoveryAttemptLimit.
-        if (automaticRecoveryAttempts.Count >= 3) {
+        // clears the queue.
+        if (automaticRecoveryAttempts.Count >= RecoveryAttemptLimit) {
             automaticRecoveryStatus = "Status: Offline — manual Reconnect required";
             WriteRecoveryStatus("automatic_recovery", "exhausted", automaticRecoveryAttempts.Count, true, true);
             return;
@@ -616,8 +615,8 @@ internal static class ObteDor {
         lastAutomaticRecoveryUtc = now;
         int result = RunTaskCommand("/Run /TN DradeZaAgent");
         automaticRecoveryStatus = result == 0
-            ? "Status: Automatic recovery requested (" + automaticRecoveryAttempts.Count + "/3)"
-            : "Status: Automatic recovery request failed (" + automaticRecoveryAttempts.Count + "/3)";
+            ? "Status: Automatic recovery requested (" + automaticRecoveryAttempts.Count + "/" + RecoveryAttemptLimit + ")"
+            : "Status: Automatic recovery request failed (" + automaticRecoveryAttempts.Count + "/" + RecoveryAttemptLimit + ")";
         WriteRecoveryStatus("automatic_recovery", result == 0 ? "requested" : "request_failed", automaticRecoveryAttempts.Count, false, false);
     }
 
@@ -709,14 +708,13 @@ internal static class ObteDor {
             MessageBox.Show("Stop is unavailable while device security is restricted.", productName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        var nativeForPolicy = GetNativeServiceState();
+        var nativeState = GetNativeServiceState();
         // An unverifiable state refuses Stop entirely, so the legacy task is never ended on a
         // guess.
-        if (nativeForPolicy == NativeServiceState.Unknown) {
+        if (nativeState == NativeServiceState.Unknown) {
             MessageBox.Show("Stop was not requested because the native service state could not be verified.", productName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        var nativeState = nativeForPolicy;
         if (IsNativeServicePresent(nativeState)) {
             switch (RequestNativeServiceAction("stop")) {
             case NativeActionResult.Cancelled:
