@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 /// <summary>
@@ -7,36 +8,36 @@ using System.Web.Script.Serialization;
 /// end in a false result with the out values cleared or left at defaults.
 /// </summary>
 public static class BootstrapperContract {
-    private static readonly System.Collections.Generic.HashSet<string> AllowedPhases = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal) { "preflight", "standard_installer", "release_verify", "owner_approval", "system_promotion", "health_attestation", "complete", "preparing", "detection", "prepare_files", "enrollment", "installation", "account_activation", "rollback", "cleanup", "download" };
+    private static readonly HashSet<string> AllowedPhases = new HashSet<string>(StringComparer.Ordinal) { "preflight", "standard_installer", "release_verify", "owner_approval", "system_promotion", "health_attestation", "complete", "preparing", "detection", "prepare_files", "enrollment", "installation", "account_activation", "rollback", "cleanup", "download" };
 
     public static bool TryReadDiagnostic(string line, out string safe) {
         safe = null;
         if (string.IsNullOrEmpty(line) || line.Length > 512 || !line.StartsWith("DRADEZA_DIAGNOSTIC ", StringComparison.Ordinal)) return false;
         try {
-            var d = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(line.Substring("DRADEZA_DIAGNOSTIC ".Length));
-            object source, oline, errorType, hresult;
+            var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line.Substring("DRADEZA_DIAGNOSTIC ".Length));
+            object source, sourceLine, errorType, hresult;
             // Exactly four keys are required, so any extra field rejects the whole diagnostic.
-            if (d == null || d.Count != 4 || !d.TryGetValue("source", out source) || !d.TryGetValue("line", out oline) || !d.TryGetValue("errorType", out errorType) || !d.TryGetValue("hresult", out hresult)) return false;
+            if (d == null || d.Count != 4 || !d.TryGetValue("source", out source) || !d.TryGetValue("line", out sourceLine) || !d.TryGetValue("errorType", out errorType) || !d.TryGetValue("hresult", out hresult)) return false;
             var src = source as string; var type = errorType as string;
             // Only a script file name and a System exception type name pass. No free-form message
             // text reaches the output.
-            if (src == null || type == null || !Regex.IsMatch(src, "^[A-Za-z0-9_-]{1,100}\\.ps1$") || !Regex.IsMatch(type, "^System\\.[A-Za-z0-9_.]{1,120}$") || !(oline is int) || !(hresult is int)) return false;
-            int l = (int)oline; if (l < 1 || l > 1000000) return false;
+            if (src == null || type == null || !Regex.IsMatch(src, "^[A-Za-z0-9_-]{1,100}\\.ps1$") || !Regex.IsMatch(type, "^System\\.[A-Za-z0-9_.]{1,120}$") || !(sourceLine is int) || !(hresult is int)) return false;
+            int lineNumber = (int)sourceLine; if (lineNumber < 1 || lineNumber > 1000000) return false;
             // The output string is rebuilt only from values that passed validation, never copied
             // from the raw line.
-            safe = "error_type=" + type + " hresult=" + ((int)hresult).ToString() + " source=" + src + " line=" + l.ToString(); return true;
+            safe = "error_type=" + type + " hresult=" + ((int)hresult).ToString() + " source=" + src + " line=" + lineNumber.ToString(); return true;
         } catch { return false; }
     }
     public static bool TryReadResult(string line, out string safe) {
         safe = null;
         if (string.IsNullOrEmpty(line) || line.Length > 2048 || !line.StartsWith("DRADEZA_RESULT ", StringComparison.Ordinal)) return false;
         try {
-            var d = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(line.Substring("DRADEZA_RESULT ".Length));
+            var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line.Substring("DRADEZA_RESULT ".Length));
             object status, phase, reasons;
             if (d == null || !d.TryGetValue("status", out status) || !d.TryGetValue("phase", out phase) || !d.TryGetValue("reasonCodes", out reasons)) return false;
             var s = status as string; var p = phase as string;
             if (!IsResultCode(s) || !IsResultCode(p)) return false;
-            var items = new System.Collections.Generic.List<string>();
+            var items = new List<string>();
             // reasonCodes may be a single string, an array or null. Null produces "none". An array
             // entry that is not a string becomes null and is then rejected by IsResultCode.
             if (reasons is string) items.Add((string)reasons);
@@ -67,7 +68,7 @@ public static class BootstrapperContract {
         phase = null; state = null;
         if (string.IsNullOrEmpty(line) || line.Length > 512 || !line.StartsWith("DRADEZA_EVENT ", StringComparison.Ordinal)) return false;
         try {
-            var d = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(line.Substring("DRADEZA_EVENT ".Length));
+            var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line.Substring("DRADEZA_EVENT ".Length));
             object eventName, name, eventState;
             if (d == null || d.Count != 3 || !d.TryGetValue("event", out eventName) || !d.TryGetValue("name", out name) || !d.TryGetValue("state", out eventState)) return false;
             var e = eventName as string; phase = name as string; state = eventState as string;
@@ -86,7 +87,7 @@ public static class BootstrapperContract {
             // differently from its raw text. Without this, the duplicate-key count below could be
             // evaded with an escaped key name.
             if (payload.IndexOf('\\') >= 0) return false;
-            var d = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(payload);
+            var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(payload);
             object eventName, name, eventState;
             if (d == null || (d.Count != 3 && d.Count != 4) || !d.TryGetValue("event", out eventName) || !d.TryGetValue("name", out name) || !d.TryGetValue("state", out eventState)) return false;
             // Independent reader: malformed or unexpected serializer duplicates are
@@ -110,7 +111,7 @@ public static class BootstrapperContract {
         try {
             string payload = line.Substring("DRADEZA_EVENT ".Length);
             if (payload.IndexOf('\\') >= 0) return false;
-            var d = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(payload);
+            var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(payload);
             object eventName, name, b, t;
             if (d == null || d.Count != 4 || !d.TryGetValue("event", out eventName) || !d.TryGetValue("name", out name) || !d.TryGetValue("bytes", out b) || !d.TryGetValue("totalBytes", out t) || eventName as string != "progress" || name as string != "download") return false;
             // Each key must appear exactly once in the raw payload. A repeated key that the
@@ -126,16 +127,16 @@ public static class BootstrapperContract {
         } catch { return false; }
     }
     public static string ResultExplanation(string line) {
-        string e;
-        if (!TryReadResult(line, out e)) return null;
+        string safe;
+        if (!TryReadResult(line, out safe)) return null;
         // These match on the sanitized prefix and include the trailing space, so a status such as
         // "installed-x" falls through to the generic message below.
-        if (e.StartsWith("result status=installed ", StringComparison.Ordinal)) return "The installer reported success; waiting for process completion.";
-        if (e.StartsWith("result status=recovered ", StringComparison.Ordinal)) return "The previous installation was recovered.";
-        if (e.StartsWith("result status=rolled-back ", StringComparison.Ordinal)) return "Installation failed; the previous runtime was restored.";
-        if (e.StartsWith("result status=recovery-required ", StringComparison.Ordinal)) return "Recovery is required. Keep the retained installation evidence and inspect the technical log before retrying.";
-        if (e.StartsWith("result status=blocked ", StringComparison.Ordinal)) return "Setup was blocked by a prerequisite or a changed installation. Inspect the technical log before retrying.";
-        if (e.StartsWith("result status=unsupported ", StringComparison.Ordinal)) return "This installation operation is unsupported by the selected setup.";
+        if (safe.StartsWith("result status=installed ", StringComparison.Ordinal)) return "The installer reported success; waiting for process completion.";
+        if (safe.StartsWith("result status=recovered ", StringComparison.Ordinal)) return "The previous installation was recovered.";
+        if (safe.StartsWith("result status=rolled-back ", StringComparison.Ordinal)) return "Installation failed; the previous runtime was restored.";
+        if (safe.StartsWith("result status=recovery-required ", StringComparison.Ordinal)) return "Recovery is required. Keep the retained installation evidence and inspect the technical log before retrying.";
+        if (safe.StartsWith("result status=blocked ", StringComparison.Ordinal)) return "Setup was blocked by a prerequisite or a changed installation. Inspect the technical log before retrying.";
+        if (safe.StartsWith("result status=unsupported ", StringComparison.Ordinal)) return "This installation operation is unsupported by the selected setup.";
         // Every string returned here must also appear in InstallerActivity.IsResultExplanation, or
         // RecordResult will drop it.
         return "The installer returned a result that requires inspection.";
