@@ -162,7 +162,7 @@ public sealed class InstallerActivity {
             cancelled = !unknown && (code == 1223 || code == 1602);
             // Success requires exit code 0, a passed complete event and no cancellation. Exit code
             // 0 alone shows "Completion unconfirmed".
-            success = !unknown && !cancelled && code == 0 && completePassed != false && completionReported;
+            success = !unknown && !cancelled && code == 0 && completePassed && completionReported;
             verificationCode = ""; action = success ? "Setup completed" : (unknown || code == 0) ? "Completion unconfirmed" : (cancelled ? "Setup cancelled" : "Setup failed");
             AddHistory(finishedAt, action + ". Exit code " + code.ToString(CultureInfo.InvariantCulture) + (unknown ? " is a setup observation error, not a confirmed child result." : "."));
         }

@@ -33,7 +33,7 @@ internal sealed class InstallerActivityView : UserControl
         layout.Dock = DockStyle.Fill; layout.ColumnCount = 1; layout.RowCount = 9;
         layout.Margin = Padding.Empty;
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        for (int i = 0; i < 9; i++) {
+        for (int i = 0; i < layout.RowCount; i++) {
             // Row 5 holds the history box and takes all remaining height; every other row sizes to
             // its content.
             layout.RowStyles.Add(new RowStyle(i == 5 ? SizeType.Percent : SizeType.AutoSize,
@@ -123,7 +123,7 @@ internal sealed class InstallerActivityView : UserControl
             for (int i = 0; i < wrappedLabels.Length; i++) {
                 // A height of 0 leaves height unbounded, so auto-sized labels wrap to the width
                 // and grow downward.
-                Label label = wrappedLabels[i]; label.MaximumSize = new Size(available, 0);
+                wrappedLabels[i].MaximumSize = new Size(available, 0);
             }
         };
         timer = new Timer(); timer.Interval = 1000;
@@ -139,7 +139,7 @@ internal sealed class InstallerActivityView : UserControl
         label.AccessibleName = accessibleName;
         // Status text comes from snapshots, so an ampersand must display as itself rather than
         // become an access key.
-        label.UseMnemonic = false; // Literal text must not create mnemonics.
+        label.UseMnemonic = false;
         return label;
     }
 
