@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
-# Starts the tray program (002_part) here with the stand-ins: builds what they need if missing, puts
+# Starts the tray program (ObteDor) here with the stand-ins: builds what they need if missing, puts
 # the launcher stand-ins beside the built tray and starts it from stubs/ with PATH, LD_LIBRARY_PATH
 # and MONO_IOMAP=all set. Its arguments go on to the tray (such as --data-root DIR).
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
 root=$(dirname "$stubs")
-bin="$root/002_part/bin/Debug/net48"
-[ -f "$bin/ObteDor.exe" ] || dotnet build "$root/002_part/ObteDor.csproj"
+bin="$root/ObteDor/bin/Debug/net48"
+[ -f "$bin/ObteDor.exe" ] || dotnet build "$root/ObteDor/ObteDor.csproj"
 [ -f "$stubs/libadvapi32.so" ] || gcc -shared -fPIC -o "$stubs/libadvapi32.so" "$stubs/advapi32.c"
 (cd "$root" && dotnet tool restore > /dev/null)
 cp "$stubs/Open-DradeZaConsole.ps1" "$stubs/Open-DradeZaAgentBrowser.ps1" "$bin/"
